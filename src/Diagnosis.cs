@@ -76,17 +76,17 @@ namespace LanmeLio.NoBattery
         public string Title;
         public string Glyph;
         public Tone Tone = Tone.Neutral;
-        public string Value;
-        public List<string> Facts = new List<string>();
+        public string Status;
+        public List<string> Evidence = new List<string>();
 
         /// <summary>
-        /// Tone and Value are replaced but facts are appended, so a second call adds to the earlier
+        /// Tone and Status are replaced but facts are appended, so a second call adds to the earlier
         /// facts. Null and empty facts are dropped.
         /// </summary>
         public void Set(Tone t, string value, params string[] facts)
         {
-            Tone = t; Value = value;
-            foreach (var f in facts) if (!string.IsNullOrEmpty(f)) Facts.Add(f);
+            Tone = t; Status = value;
+            foreach (var f in facts) if (!string.IsNullOrEmpty(f)) Evidence.Add(f);
         }
     }
 }

@@ -809,7 +809,7 @@ namespace LanmeLio.NoBattery
                         if (string.IsNullOrEmpty(p.Title) || string.IsNullOrEmpty(p.Why) || p.How.Length == 0
                             || string.IsNullOrEmpty(p.Risk) || p.How.Any(string.IsNullOrEmpty)) everything = false;
                         // A step with an action must also have text for that action.
-                        if (p.Action != Action.None && string.IsNullOrEmpty(p.ActionText)) everything = false;
+                        if (p.Action != StepAction.None && string.IsNullOrEmpty(p.ActionText)) everything = false;
                     }
                     var plan = Plan.Build(s, fresh, d);
                     var rep = plan.FindIndex(x => x.Id == "replace");
@@ -828,9 +828,9 @@ namespace LanmeLio.NoBattery
             var notes = new Notes { BiosSees = Answer.No, Removable = Answer.Yes, IsLaptop = true };
             notes.NoteMissing(Now.AddDays(-2));
             notes.Mark("restart", StepState.Tried, Now.AddMinutes(-20));
-            notes.Mark("reset", StepState.Tried, Now.AddMinutes(-10));
-            // Marking a second step Tried makes it the one being tried. The earlier step stays
-            // Tried but is no longer Trying.
+            notes.Mark("reset", StepState.Trying, Now.AddMinutes(-10));
+            // Marking a second step Trying makes it the one being tried. The earlier step stays
+            // Tried and is not the one being tried.
             Check("only one step is being tried", notes.Trying == "reset" && notes.State("restart") == StepState.Tried);
 
             var back = Notes.FromJson(notes.ToJson());

@@ -9,7 +9,7 @@ namespace LanmeLio.Kit
     /// <summary>
     /// Primary is the zero value, so an unassigned ButtonKind field defaults to it.
     /// </summary>
-    internal enum ButtonKind { Primary, Secondary, Link }
+    internal enum ButtonKind { Primary, Secondary, Link, Subtle }
 
     /// <summary>
     /// Each value is one code point in the Unicode Private Use Area, so it shows the intended icon
@@ -77,5 +77,5 @@ namespace LanmeLio.Kit
     /// <summary>
     /// Neutral is first, so a Tone that is never set defaults to it.
     /// </summary>
-    internal enum Tone { Neutral, Good, Warn, Bad, Info }
+    internal enum Tone { Neutral, Good, Warn, Bad, Info, Missing }
 }
