@@ -43,7 +43,8 @@ namespace LanmeLio.NoBattery
             StartPosition = FormStartPosition.CenterScreen;
             // The default size is kept inside the screen, so a small laptop screen shows the whole
             // window.
-            Size = new Size(theme.S(1000), Math.Min(theme.S(860), Screen.PrimaryScreen.WorkingArea.Height));
+            Rectangle screen = Screen.PrimaryScreen.WorkingArea;
+            Size = new Size(Math.Min(theme.S(1000), screen.Width), Math.Min(theme.S(860), screen.Height));
             MinimumSize = new Size(theme.S(600), theme.S(480));
             column.Dock = DockStyle.Fill;
             column.AutoScroll = true;
