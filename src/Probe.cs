@@ -181,7 +181,7 @@ namespace LanmeLio.NoBattery {
                 Guid battery = NativeMethods.BatteryClass;
                 // Flags 0: every battery-class device, present or not.
                 IntPtr set = NativeMethods.SetupDiGetClassDevsW(ref battery, null, IntPtr.Zero, 0);
-                Enumerate(set, s, seen);
+                any |= Enumerate(set, s, seen);
             } catch (DllNotFoundException) {
             } catch (EntryPointNotFoundException) {
             }
