@@ -103,6 +103,8 @@ namespace LanmeLio.NoBattery
 
         protected override void LayoutChildren()
         {
+            // The theme is applied before ButtonRows reads each button's Width.
+            foreach (FlatButton b in buttons) b.SetTheme(T);
             int rows = ButtonRows(Width), space = TextWidth(Width);
             int used = 0;
             // Buttons hug the bottom edge. The row step of 44 below is 36 plus the 8 gap, which
@@ -110,7 +112,6 @@ namespace LanmeLio.NoBattery
             int y = Height - Pad - rows * T.S(36) - Math.Max(0, rows - 1) * T.S(8);
             foreach (FlatButton b in buttons)
             {
-                b.SetTheme(T);
                 if (used > 0 && used + b.Width > space) { used = 0; y += T.S(44); }
                 b.Location = new Point(TextLeft + used, y);
                 used += b.Width + T.S(8);
