@@ -594,11 +594,11 @@ namespace LanmeLio.NoBattery
         /// </summary>
         private static void BuildChain(Snapshot s, Notes n, Diagnosis d)
         {
-            var pack = new ChainNode("Battery pack", "\uE850");
-            var firmware = new ChainNode("Laptop firmware", "\uE950");
-            var device = new ChainNode("Battery device", "\uE7F8");
-            var driver = new ChainNode("Battery driver", "\uE713");
-            var status = new ChainNode("Windows power status", "\uE7F4");
+            var pack = new ChainNode("Battery pack", Glyphs.Battery);
+            var firmware = new ChainNode("Laptop firmware", Glyphs.Processor);
+            var device = new ChainNode("Battery device", Glyphs.Computer);
+            var driver = new ChainNode("Battery driver", Glyphs.Settings);
+            var status = new ChainNode("Windows power status", Glyphs.Display);
             d.Chain.AddRange(new[] { pack, firmware, device, driver, status });
 
             // Same pick as in MissingBattery: a device with a problem code comes first, so the

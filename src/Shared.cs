@@ -440,7 +440,7 @@ namespace LanmeLio.NoBattery
             // show a changed answer.
             bool on = q.Value == value;
             FlatButton b = new FlatButton(T, text, on ? ButtonKind.Primary : ButtonKind.Subtle,
-                                          on ? "\uE73E" : null) { Compact = true };
+                                          on ? Glyphs.CheckMark : null) { Compact = true };
             b.AccessibleName = q.Text + " " + text;
             // Clicking the answer already chosen sends Unknown, which clears it. Any other click
             // sends that answer. q.Value is read at click time.

@@ -31,7 +31,7 @@ namespace LanmeLio.NoBattery
         {
             Title = "Try a step, I'm watching";
 
-            pause = new FlatButton(t, "Pause", ButtonKind.Secondary, "\uE71A");
+            pause = new FlatButton(t, "Pause", ButtonKind.Secondary, Glyphs.Stop);
             pause.Compact = true;
             pause.Click += delegate { if (PauseToggled != null) PauseToggled(); };
             AddButton(pause);
@@ -56,7 +56,7 @@ namespace LanmeLio.NoBattery
             if (running != isRunning)
             {
                 pause.SetText(isRunning ? "Pause" : "Continue");
-                pause.Glyph = isRunning ? "\uE71A" : "\uE768";
+                pause.Glyph = isRunning ? Glyphs.Stop : Glyphs.Play;
                 pause.Compact = true;
             }
             running = isRunning;
@@ -284,10 +284,10 @@ namespace LanmeLio.NoBattery
 
             if (s.Action != StepAction.None)
             {
-                string glyph = s.Action == StepAction.DeviceManager ? "\uE713"
-                             : s.Action == StepAction.Report        ? "\uE8C8"
-                             : s.Action == StepAction.WindowsUpdate  ? "\uE72C"
-                             : "\uE774";
+                string glyph = s.Action == StepAction.DeviceManager ? Glyphs.Settings
+                             : s.Action == StepAction.Report        ? Glyphs.Copy
+                             : s.Action == StepAction.WindowsUpdate  ? Glyphs.Refresh
+                             : Glyphs.Globe;
                 Button(r, s.ActionText, ButtonKind.Secondary, glyph, delegate { if (ActionClicked != null) ActionClicked(s); });
             }
 
@@ -309,7 +309,7 @@ namespace LanmeLio.NoBattery
             {
                 case StepState.Open:
                     // Only the current step gets the primary button.
-                    Button(r, "I'm trying this now", current ? ButtonKind.Primary : ButtonKind.Secondary, "\uE768",
+                    Button(r, "I'm trying this now", current ? ButtonKind.Primary : ButtonKind.Secondary, Glyphs.Play,
                            delegate { Mark(s.Id, StepState.Trying); });
                     Button(r, "Already tried", ButtonKind.Secondary, null, delegate { Mark(s.Id, StepState.Tried); });
                     break;
