@@ -170,7 +170,7 @@ namespace LanmeLio.NoBattery
             {
                 case DemoScenario.Disabled:
                     s = Base(sc, now, Laptop("Dell Inc.", "Latitude 5490", null));
-                    s.Devices.Add(Device(DeviceKind.LaptopBattery, "Microsoft ACPI-Compliant Control Method Battery", true, 22, now, 1));
+                    s.Devices.Add(Device(DeviceKind.LaptopBattery, "Microsoft ACPI-Compliant Control Method Battery", true, CM.DISABLED, now, 1));
                     // 18.4 hours is 18:24, two days before today.
                     s.Traces.Add(Seen(now.Date.AddDays(-2).AddHours(18.4), "System log", "Charger unplugged", 52.3, 88));
                     s.Report.Traces.Add(Week(now.Date.AddDays(-4), 52.3, 68, 341));

@@ -32,7 +32,7 @@ namespace LanmeLio.NoBattery
             switch (code)
             {
                 case 0:  return ProblemGroup.None;
-                case 22: return ProblemGroup.Disabled;
+                case CM.DISABLED: return ProblemGroup.Disabled;
                 case 1: case 3: case 18: case 19: case 28: case 31: case 32:
                 case 37: case 39: case 40: case 41: case 48: case 49: case 52:
                     return ProblemGroup.Driver;
@@ -636,7 +636,7 @@ namespace LanmeLio.NoBattery
             if (dev != null && dev.Problem == 0)
                 device.Set(Tone.Good, "Listed and working", "PNP0C0A, no problem code", s.PresentBatteries.Count > 1 ? s.PresentBatteries.Count + " battery bays" : null);
             else if (dev != null)
-                device.Set(Tone.Bad, dev.Problem == 22 ? "Disabled (code 22)" : "Problem (code " + dev.Problem + ")", Cap(CodeText(dev.Problem)));
+                device.Set(Tone.Bad, dev.Problem == CM.DISABLED ? "Disabled (code 22)" : "Problem (code " + dev.Problem + ")", Cap(CodeText(dev.Problem)));
             else if (s.BatteryRead) device.Set(Tone.Good, "Working");
             else device.Set(Tone.Neutral, hidden != null ? "Hidden, not connected" : "Not listed",
                 noBatteryIsNormal ? "Nothing to list" : "Windows isn't told about one", hidden != null ? when : null);

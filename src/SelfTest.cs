@@ -772,7 +772,7 @@ namespace LanmeLio.NoBattery
             Check("every cause has a reason", Run(EmptyBay(), futile).Causes.All(c => c.Reasons.Count > 0)
                 && Run(Laptop(), futile).Causes.All(c => c.Reasons.Count > 0));
 
-            Check("driver codes", Diagnose.GroupOf(39) == ProblemGroup.Driver && Diagnose.GroupOf(22) == ProblemGroup.Disabled
+            Check("driver codes", Diagnose.GroupOf(39) == ProblemGroup.Driver && Diagnose.GroupOf(CM.DISABLED) == ProblemGroup.Disabled
                 && Diagnose.GroupOf(14) == ProblemGroup.Restart && Diagnose.GroupOf(43) == ProblemGroup.Firmware && Diagnose.GroupOf(0) == ProblemGroup.None);
         }
 
@@ -788,7 +788,7 @@ namespace LanmeLio.NoBattery
         {
             var fresh = new Notes();
             Same("plan for an empty bay starts with a power reset", "reset", First(EmptyBay(), fresh));
-            Same("plan for a disabled device starts with enabling it", "enable", First(WithDevice(22), fresh));
+            Same("plan for a disabled device starts with enabling it", "enable", First(WithDevice(CM.DISABLED), fresh));
             Same("plan for a driver problem starts with a restart", "restart", First(WithDevice(39), fresh));
             Same("no plan when the battery works", null, First(Working(50), fresh));
             Same("no plan on a desktop", null, First(Desktop(), fresh));
@@ -798,7 +798,7 @@ namespace LanmeLio.NoBattery
             var replaceAfterReset = true;
             // Each snapshot is reused across makers and its Machine is overwritten. Run recomputes
             // Last on every pass.
-            var snapshots = new[] { EmptyBay(), WithDevice(22), WithDevice(39), WithDevice(10), Laptop(), Working(0) };
+            var snapshots = new[] { EmptyBay(), WithDevice(CM.DISABLED), WithDevice(39), WithDevice(10), Laptop(), Working(0) };
             foreach (var s in snapshots)
                 foreach (var maker in allManufacturers)
                 {
