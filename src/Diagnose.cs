@@ -235,7 +235,7 @@ namespace LanmeLio.NoBattery
             int? level = all.Count > 1 && full.HasValue && remaining.HasValue && full.Value > 0.05
                 ? (int?)Math.Round(Math.Min(1.0, remaining.Value / full.Value) * 100)
                 : b != null && b.Percent.HasValue ? b.Percent.Value
-                : (!s.HasUps ? s.Power.PercentValue : (int?)null);
+                : (!s.HasUps ? s.Power.PercentValue : null);
 
             // When no bay was read, bit 8 of the Windows battery flag stands in for charging.
             bool charging = all.Any(x => x.Charging) || (all.Count == 0 && s.Power.FlagKnown && (s.Power.Flag & 8) != 0);

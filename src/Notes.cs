@@ -109,9 +109,9 @@ namespace LanmeLio.NoBattery
                 // A blank reading keeps the earlier value, so readings from different runs can
                 // mix: a run without a cycle count keeps the count from before.
                 SeenPercent = facts.Percent ?? SeenPercent;
-                SeenFullWh = facts.FullWh.HasValue ? (double?)facts.FullWh.Value : SeenFullWh;
-                SeenDesignWh = facts.DesignWh.HasValue ? (double?)facts.DesignWh.Value : SeenDesignWh;
-                SeenCycles = facts.Cycles.HasValue ? (int?)facts.Cycles.Value : SeenCycles;
+                SeenFullWh = facts.FullWh ?? SeenFullWh;
+                SeenDesignWh = facts.DesignWh ?? SeenDesignWh;
+                SeenCycles = facts.Cycles ?? SeenCycles;
                 SeenName = facts.Name ?? SeenName;
                 SeenMaker = facts.Maker ?? SeenMaker;
                 SeenChemistry = facts.Chemistry ?? SeenChemistry;

@@ -208,7 +208,6 @@ namespace LanmeLio.NoBattery {
                     // skipped.
                     if (!NativeMethods.SetupDiGetDeviceInstanceIdW(set, ref data, sb, sb.Capacity, out needed)) continue;
                     string instance = sb.ToString();
-                    string service = null;
                     string classGuid = "{" + data.ClassGuid.ToString() + "}";
 
                     bool acpiPower = instance.StartsWith("ACPI\\PNP0C0", StringComparison.OrdinalIgnoreCase)
@@ -218,7 +217,7 @@ namespace LanmeLio.NoBattery {
                     // reads below.
                     if (!acpiPower && !batteryClass) continue;
 
-                    service = Str(set, ref data, ref NativeMethods.KeyService);
+                    string service = Str(set, ref data, ref NativeMethods.KeyService);
 
                     DeviceKind? kind = Parse.KindOf(instance, service, classGuid);
                     // Instance IDs are compared case-insensitively across both enumerations, so
@@ -261,18 +260,15 @@ namespace LanmeLio.NoBattery {
 
         // Raw bytes of one device property, or null where the property is not there for this object.
         private static byte[] Prop(IntPtr set, ref NativeMethods.SpDevInfoData data, ref NativeMethods.DevPropKey key, out int type) {
-            int type2;
             // A property larger than 1024 bytes fails the call and is treated as missing.
             byte[] buffer = new byte[1024];
             int required;
-            if (NativeMethods.SetupDiGetDevicePropertyW(set, ref data, ref key, out type2, buffer, buffer.Length, out required, 0)) {
+            if (NativeMethods.SetupDiGetDevicePropertyW(set, ref data, ref key, out type, buffer, buffer.Length, out required, 0)) {
                 // The buffer is trimmed to the bytes actually written; Min keeps the resize within
                 // the buffer.
                 Array.Resize(ref buffer, Math.Min(required, buffer.Length));
-                type = type2;
                 return buffer;
             }
-            type = type2;
             return null;
         }
 
@@ -281,7 +277,8 @@ namespace LanmeLio.NoBattery {
             byte[] b = Prop(set, ref data, ref key, out type);
             if (b == null || type != DevPropTypeString) return null;
             // A value that is empty after trailing NULs and whitespace are removed becomes null.
-            return Encoding.Unicode.GetString(b).TrimEnd('\0').Trim().Length == 0 ? null : Encoding.Unicode.GetString(b).TrimEnd('\0').Trim();
+            string value = Encoding.Unicode.GetString(b).TrimEnd('\0').Trim();
+            return value.Length == 0 ? null : value;
         }
 
         private static DateTime? Date(IntPtr set, ref NativeMethods.SpDevInfoData data, ref NativeMethods.DevPropKey key) {
@@ -571,7 +568,7 @@ namespace LanmeLio.NoBattery {
                             DateTime? at = ev.TimeCreated;
                             // Records without a time are skipped but still count toward MaxEvents.
                             if (at == null) continue;
-                            TraceEvent t = map(ev.Id, ev.TimeCreated.Value, Parse.EventData(ev.ToXml()));
+                            TraceEvent t = map(ev.Id, at.Value, Parse.EventData(ev.ToXml()));
                             // A mapper returning null drops the record.
                             if (t != null) into.Add(t);
                         }

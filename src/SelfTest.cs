@@ -781,7 +781,7 @@ namespace LanmeLio.NoBattery
         private static string First(Snapshot s, Notes n)
         {
             var plan = Plan.Build(s, n, Run(s, n));
-            return plan.Count == 0 ? (string)null : plan[0].Id;
+            return plan.Count == 0 ? null : plan[0].Id;
         }
 
         private static void Plans()

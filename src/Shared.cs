@@ -346,10 +346,9 @@ namespace LanmeLio.NoBattery
             buttons.Clear();
             foreach (DemoScenario s in Demo.All)
             {
-                DemoScenario captured = s;
                 // Each click handler closes over its own scenario. The active scenario is shown as
                 // Primary.
-                Add(Demo.Title(s), s == active ? ButtonKind.Primary : ButtonKind.Subtle, () => pick(captured));
+                Add(Demo.Title(s), s == active ? ButtonKind.Primary : ButtonKind.Subtle, () => pick(s));
             }
             Add("Check this PC", ButtonKind.Link, exit);
             LayoutChildren();

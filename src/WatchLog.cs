@@ -193,7 +193,7 @@ namespace LanmeLio.NoBattery
                     // The message column starts after the width of a full stamp, so all messages
                     // line up.
                     int msgX = TextLeft + T.S(14) + Ui.Measure("00:00:00", T.Small).Width + T.S(12);
-                    Ui.TextFit(g, lines[i].Value, T.Small, Palette.Text, msgX, y, Width - Pad - msgX);
+                    Ui.TextFit(g, line.Value, T.Small, Palette.Text, msgX, y, Width - Pad - msgX);
                     y += LineHeight;
                 }
             }
