@@ -1,7 +1,3 @@
-using System.Management;
-using Microsoft.Win32;
-using System.Windows.Forms;
-
 namespace LanmeLio.NoBattery
 {
     /// <summary>

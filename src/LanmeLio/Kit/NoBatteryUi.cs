@@ -1,9 +1,3 @@
-using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Management;
-using System.Windows.Forms;
-
 namespace LanmeLio.Kit
 {
     /// <summary>
