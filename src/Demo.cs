@@ -10,7 +10,7 @@ namespace LanmeLio.NoBattery
             DemoScenario.Hiccup, DemoScenario.Zero, DemoScenario.Back
         };
 
-        /// <summary>-Demo accepts a scenario name.</summary>
+        /// <summary>The scenario that --scenario names.</summary>
         public static DemoScenario ParseName(string name)
         {
             // The match ignores case, and a null name is treated as empty. Any unknown name,
